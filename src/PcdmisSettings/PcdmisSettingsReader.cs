@@ -118,7 +118,7 @@ namespace PcdmisSettings
         /// <param name="outValue">string to hold value of the setting</param>
         /// <param name="index">position of the required value</param>
         /// <returns>success/failure</returns>
-        public bool ReadUserSetting(string searchKey, ref string outValue, Int32 index)
+        public bool ReadUserSetting(string searchKey, ref string outValue, Int32 index = 0)
         {
             try
             {
@@ -199,7 +199,7 @@ namespace PcdmisSettings
         /// <param name="outValue">string to hold value of the setting</param>
         /// <param name="index">position of the required value</param>
         /// <returns>success/failure</returns>
-        public bool ReadSystemSetting(string searchKey, ref string outValue, Int32 index)
+        public bool ReadSystemSetting(string searchKey, ref string outValue, Int32 index = 0)
         {
             try
             {
