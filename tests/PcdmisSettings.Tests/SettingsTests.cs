@@ -16,7 +16,7 @@ namespace PcdmisSettings.Tests
         private static int versionCounter;
         private readonly PcdmisSettingsReader reader = new PcdmisSettingsReader();
         private readonly PcdmisSettingsWriter writer = new PcdmisSettingsWriter();
-        private SettingsHandler handler;
+        private readonly SettingsHandler handler;
         private string folder;
 
         public SettingsTests()
