@@ -104,7 +104,7 @@ namespace PcdmisSettings
                     userSettingslock_.ExitWriteLock();
                 }
             }
-            catch { }
+            catch { userSettingsUpdated = true; }
         }
 
         /// <summary>
@@ -130,7 +130,7 @@ namespace PcdmisSettings
                     systemSettingslock_.ExitWriteLock();
                 }
             }
-            catch { }
+            catch { systemSettingsUpdated = true; }
         }
     }
 }

@@ -27,7 +27,7 @@ namespace PcdmisSettings
                 if( fileName.Equals(  Path.GetFileName(PcdmisSettingsManager.UserSettingFileName) ) )
                 {
                     //load it
-                    if (userSettingsList == null ||  userSettingsList.Count == 0)
+                    if (userSettingsList == null ||  (userSettingsList.Count == 0 && !userSettingsUpdated))
                     {
                         //load it
                         if ( File.Exists( jsonFileName ) )
@@ -57,7 +57,7 @@ namespace PcdmisSettings
                 }
                 else if( fileName.Equals(  Path.GetFileName( PcdmisSettingsManager.SystemSettingFileName ) ) )
                 {
-                    if ( systemSettingsList == null || systemSettingsList.Count == 0 )
+                    if ( systemSettingsList == null || (systemSettingsList.Count == 0 && !systemSettingsUpdated) )
                     {
                         //load it
                         if ( File.Exists( jsonFileName ) )
@@ -124,7 +124,7 @@ namespace PcdmisSettings
             {
                 string settingsFileName = PcdmisSettingsManager.UserSettingFileName;
 
-                if ( userSettingsList == null ||  userSettingsList.Count == 0)
+                if ( userSettingsList == null ||  (userSettingsList.Count == 0 && !userSettingsUpdated))
                 {
                     //load it
                     if ( File.Exists( settingsFileName ) )
@@ -168,7 +168,7 @@ namespace PcdmisSettings
             {
                 string settingsFileName = PcdmisSettingsManager.UserSettingFileName;
 
-                if ( userSettingsList == null ||  userSettingsList.Count == 0)
+                if ( userSettingsList == null ||  (userSettingsList.Count == 0 && !userSettingsUpdated))
                 {
                     //load it
                     if ( File.Exists( settingsFileName ) )
@@ -205,7 +205,7 @@ namespace PcdmisSettings
             {
                 string settingsFileName = PcdmisSettingsManager.SystemSettingFileName;
 
-                if ( systemSettingsList == null || systemSettingsList.Count == 0 )
+                if ( systemSettingsList == null || (systemSettingsList.Count == 0 && !systemSettingsUpdated) )
                 {
                     //load it
                     if ( File.Exists( settingsFileName ) )
@@ -249,7 +249,7 @@ namespace PcdmisSettings
             {
                 string settingsFileName = PcdmisSettingsManager.SystemSettingFileName;
 
-                if ( systemSettingsList == null || systemSettingsList.Count == 0 )
+                if ( systemSettingsList == null || (systemSettingsList.Count == 0 && !systemSettingsUpdated) )
                 {
                     //load it
                     if ( File.Exists( settingsFileName ) )
@@ -314,7 +314,7 @@ namespace PcdmisSettings
                 if ( fileName.Equals(  Path.GetFileName( PcdmisSettingsManager.UserSettingFileName ) ) )
                 {
                     //load it
-                    if ( userSettingsList == null || userSettingsList.Count == 0 )
+                    if ( userSettingsList == null || (userSettingsList.Count == 0 && !userSettingsUpdated) )
                     {
                         //load it
                         if ( File.Exists( jsonFileName ) )
@@ -345,7 +345,7 @@ namespace PcdmisSettings
                 else if ( fileName.Equals(  Path.GetFileName( PcdmisSettingsManager.SystemSettingFileName ) ) )
                 {
                     //load it
-                    if ( systemSettingsList == null || systemSettingsList.Count == 0 )
+                    if ( systemSettingsList == null || (systemSettingsList.Count == 0 && !systemSettingsUpdated) )
                     {
                         //load it
                         if ( File.Exists( jsonFileName ) )

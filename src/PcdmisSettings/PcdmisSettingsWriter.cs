@@ -34,7 +34,7 @@ namespace PcdmisSettings
 
                 if (filename.Equals(Path.GetFileName(PcdmisSettingsManager.UserSettingFileName)))
                 {
-                    if (userSettingsList == null || userSettingsList.Count == 0)
+                    if (userSettingsList == null || (userSettingsList.Count == 0 && !userSettingsUpdated))
                     {
                         if (File.Exists(jsonFileName))
                         {
@@ -58,7 +58,7 @@ namespace PcdmisSettings
                 }
                 else if (filename.Equals(Path.GetFileName(PcdmisSettingsManager.SystemSettingFileName)))
                 {
-                    if (systemSettingsList == null || systemSettingsList.Count == 0)
+                    if (systemSettingsList == null || (systemSettingsList.Count == 0 && !systemSettingsUpdated))
                     {
                         if (File.Exists(jsonFileName))
                         {
@@ -115,7 +115,7 @@ namespace PcdmisSettings
                 string jsonFileName = PcdmisSettingsManager.UserSettingFileName;
 
 
-                if (userSettingsList == null || userSettingsList.Count == 0)
+                if (userSettingsList == null || (userSettingsList.Count == 0 && !userSettingsUpdated))
                 {
                     if (File.Exists(jsonFileName))
                     {
@@ -171,7 +171,7 @@ namespace PcdmisSettings
 
                 if (filename.Equals(Path.GetFileName(PcdmisSettingsManager.UserSettingFileName)))
                 {
-                    if (userSettingsList == null || userSettingsList.Count == 0)
+                    if (userSettingsList == null || (userSettingsList.Count == 0 && !userSettingsUpdated))
                     {
                         if (File.Exists(jsonFileName))
                         {
@@ -205,7 +205,7 @@ namespace PcdmisSettings
                 }
                 else if (filename.Equals(Path.GetFileName(PcdmisSettingsManager.SystemSettingFileName)))
                 {
-                    if (systemSettingsList == null || systemSettingsList.Count == 0)
+                    if (systemSettingsList == null || (systemSettingsList.Count == 0 && !systemSettingsUpdated))
                     {
                         if (File.Exists(jsonFileName))
                         {
@@ -285,7 +285,7 @@ namespace PcdmisSettings
                 string jsonFileName = PcdmisSettingsManager.UserSettingFileName;
 
 
-                if (userSettingsList == null || userSettingsList.Count == 0)
+                if (userSettingsList == null || (userSettingsList.Count == 0 && !userSettingsUpdated))
                 {
                     if (File.Exists(jsonFileName))
                     {
@@ -329,7 +329,7 @@ namespace PcdmisSettings
             {
                 string jsonFileName = PcdmisSettingsManager.SystemSettingFileName;
 
-                if (systemSettingsList == null || systemSettingsList.Count == 0)
+                if (systemSettingsList == null || (systemSettingsList.Count == 0 && !systemSettingsUpdated))
                 {
                     if (File.Exists(jsonFileName))
                     {
@@ -385,7 +385,7 @@ namespace PcdmisSettings
 
                 if (filename.Equals(Path.GetFileName(PcdmisSettingsManager.UserSettingFileName)))
                 {
-                    if (userSettingsList == null || userSettingsList.Count == 0)
+                    if (userSettingsList == null || (userSettingsList.Count == 0 && !userSettingsUpdated))
                     {
                         if (File.Exists(jsonFileName))
                         {
@@ -405,7 +405,7 @@ namespace PcdmisSettings
                 }
                 else if (filename.Equals(Path.GetFileName(PcdmisSettingsManager.SystemSettingFileName)))
                 {
-                    if (systemSettingsList == null || systemSettingsList.Count == 0)
+                    if (systemSettingsList == null || (systemSettingsList.Count == 0 && !systemSettingsUpdated))
                     {
                         if (File.Exists(jsonFileName))
                         {
@@ -480,7 +480,7 @@ namespace PcdmisSettings
 
                 if (filename.Equals(Path.GetFileName(PcdmisSettingsManager.UserSettingFileName)))
                 {
-                    if (userSettingsList == null || userSettingsList.Count == 0)
+                    if (userSettingsList == null || (userSettingsList.Count == 0 && !userSettingsUpdated))
                     {
                         if (File.Exists(jsonFileName))
                         {
@@ -500,7 +500,7 @@ namespace PcdmisSettings
                 }
                 else if (filename.Equals(Path.GetFileName(PcdmisSettingsManager.SystemSettingFileName)))
                 {
-                    if (systemSettingsList == null || systemSettingsList.Count == 0)
+                    if (systemSettingsList == null || (systemSettingsList.Count == 0 && !systemSettingsUpdated))
                     {
                         if (File.Exists(jsonFileName))
                         {

@@ -46,10 +46,12 @@ namespace PcdmisSettings
                         if (userSettingsList != null)
                         {
                             userSettingsList.Clear();
+                            userSettingsUpdated = false;
                         }
                         if (systemSettingsList != null)
                         {
                             systemSettingsList.Clear();
+                            systemSettingsUpdated = false;
                         }
                         if (defaultSettingsList != null)
                         {
@@ -262,7 +264,7 @@ namespace PcdmisSettings
             {
                 string jsonFileName = PcdmisSettingsManager.SystemSettingFileName;
 
-                if (systemSettingsList == null || systemSettingsList.Count == 0)
+                if (systemSettingsList == null || (systemSettingsList.Count == 0 && !systemSettingsUpdated))
                 {
                     if (System.IO.File.Exists(jsonFileName))
                     {
@@ -334,7 +336,7 @@ namespace PcdmisSettings
             {
                 string jsonFileName = PcdmisSettingsManager.UserSettingFileName;
 
-                if (userSettingsList == null || userSettingsList.Count == 0)
+                if (userSettingsList == null || (userSettingsList.Count == 0 && !userSettingsUpdated))
                 {
                     if (System.IO.File.Exists(jsonFileName))
                     {

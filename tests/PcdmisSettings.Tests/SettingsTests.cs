@@ -131,6 +131,14 @@ namespace PcdmisSettings.Tests
             string value = null;
             Assert.True(newHandler.GetValue(SettingsHandler.CURRENT_USER, "Probe", "Speed", ref value));
             Assert.Equal("9", value);
+
+            // a change that the switch cannot save does not hide the next version's file
+            writer.UpdateUserSetting(NewSetting("Probe", "Speed", "5"));
+            PcdmisSettingsManager.UserSettingFileName = Path.Combine(folder, "Missing", "UserSettings.json");
+            newHandler = Open("2024 " + versionCounter++);
+            WriteFile("UserSettings.json", NewSetting("Probe", "Speed", "8"));
+            Assert.True(newHandler.GetValue(SettingsHandler.CURRENT_USER, "Probe", "Speed", ref value));
+            Assert.Equal("8", value);
         }
 
         [Fact]
@@ -240,9 +248,14 @@ namespace PcdmisSettings.Tests
 
             writer.DeleteSettings(FileIn("UserSettings.json"));
             writer.DeleteSettings(FileIn("SystemSettings.json"));
+            // the emptied caches are pending: the files, not yet saved, must not fill them again
+            Assert.False(reader.SettingExists(FileIn("UserSettings.json"), "ProbeTouch"));
+            Assert.False(writer.DeleteSetting(FileIn("SystemSettings.json"), "ProbeTouch"));
+            writer.UpdateUserSetting(NewSetting("Probe", "Port", "4"));
+            writer.UpdateSystemSetting(NewSetting("Probe", "Port", "5"));
             PcdmisSettingsBase.SaveUpdatedSettings();
-            Assert.Empty(reader.ReadAllSettingsFromJsonFile(FileIn("UserSettings.json")));
-            Assert.Empty(reader.ReadAllSettingsFromJsonFile(FileIn("SystemSettings.json")));
+            Assert.Equal("ProbePort", Assert.Single(reader.ReadAllSettingsFromJsonFile(FileIn("UserSettings.json"))).SearchKey);
+            Assert.Equal("ProbePort", Assert.Single(reader.ReadAllSettingsFromJsonFile(FileIn("SystemSettings.json"))).SearchKey);
         }
 
         [Fact]
@@ -266,6 +279,18 @@ namespace PcdmisSettings.Tests
             }
             Assert.Equal("3", Assert.Single(user).DefaultValues[0]);
             Assert.Equal("4", Assert.Single(system).DefaultValues[0]);
+
+            // a save that fails leaves the changes pending for the next one
+            writer.UpdateUserSetting(NewSetting("Probe", "Speed", "5"));
+            writer.UpdateSystemSetting(NewSetting("Machine", "Port", "6"));
+            PcdmisSettingsManager.UserSettingFileName = Path.Combine(folder, "Missing", "UserSettings.json");
+            PcdmisSettingsManager.SystemSettingFileName = Path.Combine(folder, "Missing", "SystemSettings.json");
+            PcdmisSettingsBase.SaveUpdatedSettings();
+            PcdmisSettingsManager.UserSettingFileName = FileIn("UserSettings.json");
+            PcdmisSettingsManager.SystemSettingFileName = FileIn("SystemSettings.json");
+            PcdmisSettingsBase.SaveUpdatedSettings();
+            Assert.Equal("5", Assert.Single(reader.ReadAllSettingsFromJsonFile(FileIn("UserSettings.json"))).DefaultValues[0]);
+            Assert.Equal("6", Assert.Single(reader.ReadAllSettingsFromJsonFile(FileIn("SystemSettings.json"))).DefaultValues[0]);
         }
     }
 }
