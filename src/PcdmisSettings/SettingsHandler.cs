@@ -84,8 +84,8 @@ namespace PcdmisSettings
                     if (settingCategory == CURRENT_USER)
                     {
 
-                        RegistryKey hklm = Registry.CurrentUser;
-                        RegistryKey software = hklm.OpenSubKey(pcdmisRegistryKeyFromCurrentUser + versionNo, writable: false);
+                        RegistryKey hkcu = Registry.CurrentUser;
+                        RegistryKey software = hkcu.OpenSubKey(pcdmisRegistryKeyFromCurrentUser + versionNo, writable: false);
                         if (software != null)
                         {
                             RegistryKey pcdmisKey = software.OpenSubKey(section, writable: false);
@@ -151,8 +151,8 @@ namespace PcdmisSettings
                     string versionNo = "\\" + _pcdmisVersion;
                     if (settingCategory == CURRENT_USER)
                     {
-                        RegistryKey hklm = Registry.CurrentUser;
-                        RegistryKey software = hklm.OpenSubKey(pcdmisRegistryKeyFromCurrentUser + versionNo, writable: true);
+                        RegistryKey hkcu = Registry.CurrentUser;
+                        RegistryKey software = hkcu.OpenSubKey(pcdmisRegistryKeyFromCurrentUser + versionNo, writable: true);
                         if (software != null)
                         {
                             RegistryKey pcdmisKey = software.OpenSubKey(section, writable: true);
