@@ -62,11 +62,11 @@ namespace PcdmisSettings
                     _pcdmisVersion = pcdmisVersion;
                     _versionYear = int.Parse(_pcdmisVersion.Substring(0, 0x04));
                     PcdmisSettingsManager.SystemSettingFileName = Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData) +
-                        "\\Hexagon\\" + applicationName + "\\" + _pcdmisVersion + "\\SystemSettings.json";
+                        "\\" + companyName + "\\" + applicationName + "\\" + _pcdmisVersion + "\\SystemSettings.json";
                     PcdmisSettingsManager.UserSettingFileName = Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData) +
-                        "\\Hexagon\\" + applicationName + "\\" + _pcdmisVersion + "\\UserSettings.json";
+                        "\\" + companyName + "\\" + applicationName + "\\" + _pcdmisVersion + "\\UserSettings.json";
                     PcdmisSettingsManager.DefaultSettingFileName = Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData) +
-                        "\\Hexagon\\" + applicationName + "\\" + _pcdmisVersion + "\\DefaultSettings.json";
+                        "\\" + companyName + "\\" + applicationName + "\\" + _pcdmisVersion + "\\DefaultSettings.json";
                 }
             }
             catch
