@@ -60,7 +60,7 @@ namespace PcdmisSettings
                     }
 
                     _pcdmisVersion = pcdmisVersion;
-                    _versionYear = int.Parse(_pcdmisVersion.Substring(0, 0x04));
+                    _versionYear = int.Parse(_pcdmisVersion.Substring(0, 4));
                     PcdmisSettingsManager.SystemSettingFileName = Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData) +
                         "\\" + companyName + "\\" + applicationName + "\\" + _pcdmisVersion + "\\SystemSettings.json";
                     PcdmisSettingsManager.UserSettingFileName = Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData) +
